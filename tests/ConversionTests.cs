@@ -10,8 +10,9 @@ namespace AsfPromCoreExporter
     public sealed class ConversionTests : IDisposable
     {
         // Fixed-width GF ELEM: 3 elements and node ids up to 4 give one-character fields. The
-        // second line has an unused corner (0); the third is read only by the whitespace split.
-        private const string Sample = "Модель\nGP KNOT 4\n1 0 0 0\n3 1,5 0 0\n2 1 1 0\n4 0 1 0\nGF ELEM 3\n11234\n22340\n3  1  2  3  4\n"
+        // second line has an unused corner (0); the third, longer than the fields, is read only by the
+        // whitespace split.
+        private const string Sample = "Модель\nGP KNOT 4\n1 0 0 0\n3 1,5 0 0\n2 1 1 0\n4 0 1 0\nGF ELEM 3\n11234\n22340\n3 1 2 3 4\n"
             + "QR 5\nQM 0 0 0.5 0.5 0 1 2 3 4 5 6\n"
             + "QR 7\nQM 1 1 0.5 0.5 0 1.1 2.2 3.3 4.4 5.5 6.6\nQM 1 1 1 0 0 0 0 0 0 0 0\nQM 1 1 1 1 0 0 0 0 0 0 0\n";
 
